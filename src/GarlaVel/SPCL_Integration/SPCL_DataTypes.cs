@@ -1,0 +1,23 @@
+namespace GarlaVel
+{
+	public enum FocalSpot
+	{
+		None,
+		Small,
+		Large
+	}
+
+	public enum GeneratorErrorResetType
+	{
+		None = 0,
+		Clear,
+		Reset,
+		Restart
+	}
+
+	public enum SearchDirection
+	{
+		Up = 0,
+		Down
+	}
+}
