@@ -910,7 +910,7 @@ namespace BraroRio
                                                                                         densityTableSize, densityTable,
                                                                                         maTableSize, maTable,
                                                                                         masTableSize, masTable);
-            int nSize = Convert.ToInt32(VGI.head.nSize);
+            int nSize = Marshal.SizeOf(typeof(Protocol_VGI.VGI_HEADER)) + Convert.ToInt32(VGI.head.nSize);
             MemoryStream sendbuffer = new MemoryStream(nSize);
             BinaryWriter bw = new BinaryWriter(sendbuffer);
 
@@ -1164,7 +1164,7 @@ namespace BraroRio
             // Set ID
             pkDefaultExposureDoseValue.nIDOM = 258;
 
-            pkDefaultExposureDoseValue.nSize = 24;
+            pkDefaultExposureDoseValue.nSize = 48;
 
             byte[] pkHeader = Utils.StructToByte(pkDefaultExposureDoseValue);
 
