@@ -830,6 +830,7 @@ namespace GarlaVel
                 }
             }
 
+            vgiServer.GSVGI_NotifyDoseTable(minkVp, maxkVp, mET.Length, mET, mad.Length, mad, totalMAStations, mas, mAs.Length, mAs);
         }
 
         private void VGINotifyResetError()
@@ -1011,6 +1012,8 @@ namespace GarlaVel
             logger.Info("Max kVp: {0}", SummitGen.MaxkVp);
             logger.Info("Min kVp: {0}", SummitGen.MinkVp);
             logger.Info("--------------------------------------------------");
+
+            WriteVGIConfigFile();
         }
 
         private void UpdateErrorInfo()
@@ -1201,7 +1204,7 @@ namespace GarlaVel
                 WaitingForGenReply = true;
                 model.ConsoleMessage = "Generator Powering Up - Please Wait";
 
-                if (SummitGen.TurnOn(Generator.PowerOnOffType.Standard))
+                if (!SummitGen.TurnOn(Generator.PowerOnOffType.Standard))
                 {
                     model.ConsoleMessage = "Generator Failed to turn On";
 
