@@ -43,10 +43,10 @@ namespace summit
         public int[] MaLargeChart { get; private set; } = new int[0];
         public float[] MAsSmallChart { get; private set; } = new float[0];
         public float[] MAsLargeChart { get; private set; } = new float[0];
-        public int MaxSmallMaStations { get; private set; }
-        public int MaxLargeMaStations { get; private set; }
-        public int MaxSmallmAsStations { get; private set; }
-        public int MaxLargemAsStations { get; private set; }
+        public int MaxSmallMaStations => MaSmallChart.Length;
+        public int MaxLargeMaStations => MaLargeChart.Length;
+        public int MaxSmallmAsStations => MAsSmallChart.Length;
+        public int MaxLargemAsStations => MAsLargeChart.Length;
         public int TableReceptor { get; private set; }
         public int WallReceptor { get; private set; }
         public int TableAECAvail { get; private set; }
@@ -108,10 +108,6 @@ namespace summit
             MaLargeChart = new int[] { 100, 160, 200, 250, 320, 400, 500 };
             MAsSmallChart = new float[] { 0.5f, 1f, 2f, 4f, 8f, 16f, 32f };
             MAsLargeChart = new float[] { 1f, 2f, 4f, 8f, 16f, 32f, 64f, 125f };
-            MaxSmallMaStations = MaSmallChart.Length;
-            MaxLargeMaStations = MaLargeChart.Length;
-            MaxSmallmAsStations = MAsSmallChart.Length;
-            MaxLargemAsStations = MAsLargeChart.Length;
 
             TableReceptor = 1;
             WallReceptor = 1;
