@@ -13,18 +13,32 @@ using Xunit;
 
 namespace VGIGSReplay.Tests
 {
-    // Plays VXVue on the pipe. Connected once for all the tests: the service listens only once.
+    // Plays VXVue on the pipe, on one connection that the tests share
     static class VXVue
     {
         public static readonly BraroRio.VGIGSReplay vgiServer = BraroRio.VGIGSReplay.GetVGIGSReplay;
         public static readonly BlockingCollection<byte[]> Received = new BlockingCollection<byte[]>();
-        static readonly NamedPipeClientStream pipe = Connect();
+        static NamedPipeClientStream pipe = Start();
 
-        static NamedPipeClientStream Connect()
+        static NamedPipeClientStream Start()
         {
             vgiServer.CreateService();
             vgiServer.SetRecvDataCallBack((pData, nSize) => Received.Add(pData.Take(nSize).ToArray()));
+            return Connect();
+        }
 
+        // VXVue leaves, and the service has to take the next connection
+        public static void Reconnect()
+        {
+            pipe.Close();
+            Assert.True(SpinWait.SpinUntil(() => !vgiServer.Connected(), 5000), "The service did not see VXVue leave");
+            // under Mono, a connection made before the service has closed its end is lost with it
+            Thread.Sleep(500);
+            pipe = Connect();
+        }
+
+        static NamedPipeClientStream Connect()
+        {
             NamedPipeClientStream pkPipe = new NamedPipeClientStream(".", "Jalvatec_Generator_GS", PipeDirection.InOut);
             pkPipe.Connect(10000);
             Assert.True(SpinWait.SpinUntil(vgiServer.Connected, 10000), "The service did not take the connection");
@@ -60,6 +74,16 @@ namespace VGIGSReplay.Tests
             byte[] pData = pMessages.SelectMany(pMessage => pMessage).ToArray();
             pipe.Write(pData, 0, pData.Length);
             pipe.Flush();
+        }
+
+        // Each piece in a write of its own, read by the service before the next one
+        public static void SendInPieces(params byte[][] pPieces)
+        {
+            foreach (byte[] pPiece in pPieces)
+            {
+                Send(pPiece);
+                Thread.Sleep(500);
+            }
         }
 
         public static byte[] Receive()
@@ -137,6 +161,32 @@ namespace VGIGSReplay.Tests
             Assert.Equal(pGetKv, VXVue.Receive());
             Protocol_VGI.VGI_COMMAND_SET_AEC_FIELD msg = Utils.ByteToStruct<Protocol_VGI.VGI_COMMAND_SET_AEC_FIELD>(VXVue.Receive());
             Assert.Equal(Protocol_VGI.AEC_CHAMBER_CENTER | Protocol_VGI.AEC_CHAMBER_R, msg.aecFieldValue);
+        }
+
+        [Fact]
+        public void MessagesSplitAcrossReadsArriveWhole()
+        {
+            byte[] pGetKv = VXVue.Command(Protocol_VGI.COMMAND_GET_KV);
+            byte[] pSetDose = VXVue.Command(Protocol_VGI.COMMAND_SET_DOSE, Enumerable.Range(1, 26).Select(i => (byte)i).ToArray());
+            byte[] pSetFocus = VXVue.Command(Protocol_VGI.COMMAND_SET_FOCUS, Protocol_VGI.VGI_FOCUS_SET.FOCAL_S);
+
+            // a whole message and the start of the next; its end and less than a header; the header's middle; the rest
+            VXVue.SendInPieces(pGetKv.Concat(pSetDose.Take(15)).ToArray(), pSetDose.Skip(15).Concat(pSetFocus.Take(5)).ToArray(),
+                               pSetFocus.Skip(5).Take(5).ToArray(), pSetFocus.Skip(10).ToArray());
+
+            Assert.Equal(pGetKv, VXVue.Receive());
+            Assert.Equal(pSetDose, VXVue.Receive());
+            Assert.Equal(pSetFocus, VXVue.Receive());
+        }
+
+        [Fact]
+        public void ServiceTakesVXVueAgainAfterItLeaves()
+        {
+            VXVue.Reconnect();
+
+            byte[] pGetFocus = VXVue.Command(Protocol_VGI.COMMAND_GET_FOCUS);
+            VXVue.Send(pGetFocus);
+            Assert.Equal(pGetFocus, VXVue.Receive());
         }
 
         [Fact]

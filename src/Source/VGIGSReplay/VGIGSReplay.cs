@@ -172,12 +172,16 @@ namespace BraroRio
                     try
                     {
                         nRecvSize = m_pipeServer.Read(pbyRecvBuffer, 0, pbyRecvBuffer.Length);
-                        if (nRecvSize > 0 && nRecvSize >= nHeaderSize)
+                        if (nRecvSize == 0)
+                        {
+                            break;
+                        }
+                        if (nRecvSize > 0)
                         {
                             pkRecvBuffer.Write(pbyRecvBuffer, 0, nRecvSize);
                             pkRecvBuffer.Seek(0, SeekOrigin.Begin);
                             byte[] pbyHeaderBuffer = new byte[nHeaderSize];
-                            lLeftOver = nRecvSize - pkRecvBuffer.Position;
+                            lLeftOver = pkRecvBuffer.Length - pkRecvBuffer.Position;
                             while (lLeftOver > 0 && lLeftOver >= nHeaderSize)
                             {
                                 pkRecvBuffer.Read(pbyHeaderBuffer, 0, nHeaderSize);
@@ -185,7 +189,7 @@ namespace BraroRio
                                 if (pkVGIGS_Header.Signature == 1195790422u)
                                 {
                                     long lMsgSize = nHeaderSize + (long)pkVGIGS_Header.nSize;
-                                    if (lMsgSize >= nHeaderSize && nRecvSize >= lMsgSize)
+                                    if (lMsgSize >= nHeaderSize && lLeftOver >= lMsgSize)
                                     {
                                         int nMsgSize = (int)lMsgSize;
                                         byte[] pbyMsgBuffer = new byte[nMsgSize];
@@ -193,8 +197,13 @@ namespace BraroRio
                                         pkRecvBuffer.Read(pbyMsgBuffer, 0, nMsgSize);
                                         OnRecvData(pbyMsgBuffer, nMsgSize);
                                     }
+                                    else
+                                    {
+                                        pkRecvBuffer.Seek((long)-nHeaderSize, SeekOrigin.Current);
+                                        break;
+                                    }
                                 }
-                                lLeftOver = nRecvSize - pkRecvBuffer.Position;
+                                lLeftOver = pkRecvBuffer.Length - pkRecvBuffer.Position;
                             }
                             if (lLeftOver > 0)
                             {
@@ -224,9 +233,9 @@ namespace BraroRio
                     m_bisConnect = false;
                     if (m_pipeServer != null)
                     {
-                        m_pipeServer.Flush();
                         if (m_pipeServer.IsConnected)
                         {
+                            m_pipeServer.Flush();
                             m_pipeServer.Disconnect();
                         }
                         m_pipeServer.Close();
