@@ -244,6 +244,29 @@ namespace VGIGSReplay.Tests
         }
 
         [Fact]
+        public void PopupMessageReachesVXVueWhole()
+        {
+            Assert.Equal(1, VXVue.vgiServer.GSVGI_NotifyRequirePoupMessage(3, "E1", "Door open"));
+
+            BinaryReader br = VXVue.Notification(58, 16);
+            Assert.Equal(3, br.ReadByte());
+            Assert.Equal(3, br.ReadByte());
+            Assert.Equal("E1\0", System.Text.Encoding.ASCII.GetString(br.ReadBytes(3)));
+            Assert.Equal(10, br.ReadByte());
+            Assert.Equal("Door open\0", System.Text.Encoding.ASCII.GetString(br.ReadBytes(10)));
+        }
+
+        [Fact]
+        public void ShutDownAndGuiOptionAreTwoMessages()
+        {
+            Assert.Equal(1, VXVue.vgiServer.GSVGI_NotifyRequireShutDownPC(5));
+            Assert.Equal(5, VXVue.Notification(59, 4).ReadInt32());
+
+            Assert.Equal(1, VXVue.vgiServer.GSVGI_NotifyGuiOption(Protocol_VGI.VGI_GUIOPTION_SET_2D, 0, 520, 1400, 1080));
+            Assert.Equal(Protocol_VGI.VGI_GUIOPTION_SET_2D, VXVue.Notification(60, 17).ReadByte());
+        }
+
+        [Fact]
         public void DoseTableReachesVXVueWhole()
         {
             int[] densityTable = { -75, -50, -25, 0, 25, 50, 75 };

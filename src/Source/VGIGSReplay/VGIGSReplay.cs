@@ -1053,7 +1053,7 @@ namespace BraroRio
             pkPopupMessage.nIDOM = 58;
 
             // Set Size
-            pkPopupMessage.nSize = Convert.ToUInt32(nNullCode.Length + nNullMsg.Length + 6);
+            pkPopupMessage.nSize = Convert.ToUInt32(nNullCode.Length + nNullMsg.Length + 3);
 
             byte[] pkHeader = Utils.StructToByte(pkPopupMessage);
             pkMemoryStream.Write(pkHeader, 0, pkHeader.Length);
@@ -1086,7 +1086,7 @@ namespace BraroRio
             MemoryStream pkMemoryStream = new MemoryStream(20);
 
             // Set ID
-            pkShutDownPC.nIDOM = 60;
+            pkShutDownPC.nIDOM = 59;
 
             // Set Size
             pkShutDownPC.nSize = 4;
