@@ -735,15 +735,15 @@ namespace GarlaVel
             {
                 usAecRawValue |= AEC_CHAMBER_CENTER;
             }
-            else if (SummitGen.AecLeft == 1)
+            if (SummitGen.AecLeft == 1)
             {
                 usAecRawValue |= AEC_CHAMBER_L;
             }
-            else if (SummitGen.AecRight == 1)
+            if (SummitGen.AecRight == 1)
             {
                 usAecRawValue |= AEC_CHAMBER_R;
             }
-            else
+            if (usAecRawValue == 0)
             {
                 type = 0;
             }
@@ -835,7 +835,7 @@ namespace GarlaVel
 
         private void VGINotifyResetError()
         {
-            if ((WaitingForGenReply == false) && (SummitGen.GenErrorEvent != 0))
+            if ((WaitingForGenReply == false) && (SummitGen.ErrMsgType != 0))
             {
                 WaitingForGenReply = true;
                 if (!SummitGen.AckGenErrorMessage())
