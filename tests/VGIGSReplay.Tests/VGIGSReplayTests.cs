@@ -246,10 +246,10 @@ namespace VGIGSReplay.Tests
         [Fact]
         public void PopupMessageReachesVXVueWhole()
         {
-            Assert.Equal(1, VXVue.vgiServer.GSVGI_NotifyRequirePoupMessage(3, "E1", "Door open"));
+            Assert.Equal(1, VXVue.vgiServer.GSVGI_NotifyRequirePoupMessage(2, "E1", "Door open"));
 
             BinaryReader br = VXVue.Notification(58, 16);
-            Assert.Equal(3, br.ReadByte());
+            Assert.Equal(2, br.ReadByte());
             Assert.Equal(3, br.ReadByte());
             Assert.Equal("E1\0", System.Text.Encoding.ASCII.GetString(br.ReadBytes(3)));
             Assert.Equal(10, br.ReadByte());

@@ -172,10 +172,6 @@ namespace BraroRio
                     try
                     {
                         nRecvSize = m_pipeServer.Read(pbyRecvBuffer, 0, pbyRecvBuffer.Length);
-                        if (nRecvSize == 0)
-                        {
-                            break;
-                        }
                         if (nRecvSize > 0)
                         {
                             pkRecvBuffer.Write(pbyRecvBuffer, 0, nRecvSize);
@@ -217,6 +213,10 @@ namespace BraroRio
                             {
                                 pkRecvBuffer.SetLength(0);
                             }
+                        }
+                        else
+                        {
+                            break;
                         }
                         Array.Clear(pbyRecvBuffer, 0, 8192);
                         Thread.Sleep(100);
