@@ -1069,7 +1069,7 @@ namespace GarlaVel
             {
                 logger.Debug("First connection to VGI, sending generator status.");
                 isFirstConnectionToVGI = false;
-                vgiServer.GSVGI_NotifyGeneratorStatus(2); // Notify VGI that the generator is ready
+                vgiServer.GSVGI_NotifyGeneratorStatus(Protocol_VGI.VGI_GENERATOR_STATUS.GENERATOR_READY); // Notify VGI that the generator is ready
                 VGINotifyDefaultDoseValue();
             }
 

@@ -143,13 +143,13 @@ namespace BraroRio
             int nRecvSize = 0;
             long lLeftOver = 0;
 
-            byte[] pbyRecvBuffer = new byte[8192];
+            byte[] pbyRecvBuffer = new byte[VGIGSType.VGIGS_BUFFER_SIZE];
 
             int nHeaderSize = Marshal.SizeOf(typeof(Protocol_VGI.VGI_HEADER));
 
             while (m_bisWorker)
             {
-                m_pipeServer = new NamedPipeServerStream("Jalvatec_Generator_GS", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 8192, 8192);
+                m_pipeServer = new NamedPipeServerStream("Jalvatec_Generator_GS", PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, VGIGSType.VGIGS_BUFFER_SIZE, VGIGSType.VGIGS_BUFFER_SIZE);
                 try
                 {
                     logger.Info("VGI Waiting for connection on ({0})", "Jalvatec_Generator_GS");
@@ -182,7 +182,7 @@ namespace BraroRio
                             {
                                 pkRecvBuffer.Read(pbyHeaderBuffer, 0, nHeaderSize);
                                 Protocol_VGI.VGI_HEADER pkVGIGS_Header = Utils.ByteToStruct<Protocol_VGI.VGI_HEADER>(pbyHeaderBuffer);
-                                if (pkVGIGS_Header.Signature == 1195790422u)
+                                if (pkVGIGS_Header.Signature == Protocol_VGI.VGI_HEADER_INIT.Signature)
                                 {
                                     long lMsgSize = nHeaderSize + (long)pkVGIGS_Header.nSize;
                                     if (lMsgSize >= nHeaderSize && lLeftOver >= lMsgSize)
@@ -218,7 +218,7 @@ namespace BraroRio
                         {
                             break;
                         }
-                        Array.Clear(pbyRecvBuffer, 0, 8192);
+                        Array.Clear(pbyRecvBuffer, 0, VGIGSType.VGIGS_BUFFER_SIZE);
                         Thread.Sleep(100);
                     }
                     catch (IOException ex)
@@ -620,10 +620,10 @@ namespace BraroRio
 
             // Set Mask
             byte nMask = 0x00;
-            nMask |= 0x01;
-            nMask |= 0x02;
-            nMask |= 0x08;
-            nMask |= 0x04;
+            nMask |= Protocol_VGI.DOSE_KVP_VALID;
+            nMask |= Protocol_VGI.DOSE_MA_VALID;
+            nMask |= Protocol_VGI.DOSE_MAS_VALID;
+            nMask |= Protocol_VGI.DOSE_MS_VALID;
 
             pkMemoryStream.Write(pkHeader, 0, pkHeader.Length);
 
