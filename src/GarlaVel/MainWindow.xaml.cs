@@ -785,8 +785,8 @@ namespace GarlaVel
 
         private void VGINotifyDoseTable()
         {
-            float[] mas;
-            int[] mad = { -75, -50, -25, 0, 25, 50, 75 };
+            float[] maTable;
+            int[] densityTable = { -75, -50, -25, 0, 25, 50, 75 };
 
             int totalMAStations;
             float[] mAs;
@@ -800,10 +800,10 @@ namespace GarlaVel
             if (SummitGen.FocalSpot == "S")
             {
                 totalMAStations = SummitGen.MaxSmallMaStations;
-                mas = new float[totalMAStations];
+                maTable = new float[totalMAStations];
                 for (int idx = 0; idx < totalMAStations; idx++)
                 {
-                    mas[idx] = Convert.ToSingle(SummitGen.MaSmallChart[idx]);
+                    maTable[idx] = Convert.ToSingle(SummitGen.MaSmallChart[idx]);
                 }
 
                 int totalMasStations = SummitGen.MaxSmallmAsStations;
@@ -816,10 +816,10 @@ namespace GarlaVel
             else
             {
                 totalMAStations = SummitGen.MaxLargeMaStations;
-                mas = new float[totalMAStations];
+                maTable = new float[totalMAStations];
                 for (int idx = 0; idx < totalMAStations; idx++)
                 {
-                    mas[idx] = Convert.ToSingle(SummitGen.MaLargeChart[idx]);
+                    maTable[idx] = Convert.ToSingle(SummitGen.MaLargeChart[idx]);
                 }
 
                 int totalMasStations = SummitGen.MaxLargemAsStations;
@@ -830,7 +830,7 @@ namespace GarlaVel
                 }
             }
 
-            vgiServer.GSVGI_NotifyDoseTable(minkVp, maxkVp, mET.Length, mET, mad.Length, mad, totalMAStations, mas, mAs.Length, mAs);
+            vgiServer.GSVGI_NotifyDoseTable(minkVp, maxkVp, mET.Length, mET, densityTable.Length, densityTable, totalMAStations, maTable, mAs.Length, mAs);
         }
 
         private void VGINotifyResetError()
@@ -1302,37 +1302,37 @@ namespace GarlaVel
                 return 0;
             }
 
-            int mAsIndex;
-            int[] masChart;
-            int masIndexMax;
+            int maIndex;
+            int[] maChart;
+            int maIndexMax;
             if (SummitGen.FocalSpot == "L")
             {
-                mAsIndex = Array.IndexOf(SummitGen.MaLargeChart, SummitGen.MA);
-                masChart = SummitGen.MaLargeChart;
-                masIndexMax = SummitGen.MaxLargeMaStations - 1;
+                maIndex = Array.IndexOf(SummitGen.MaLargeChart, SummitGen.MA);
+                maChart = SummitGen.MaLargeChart;
+                maIndexMax = SummitGen.MaxLargeMaStations - 1;
             }
             else
             {
-                mAsIndex = Array.IndexOf(SummitGen.MaSmallChart, SummitGen.MA);
-                masChart = SummitGen.MaSmallChart;
-                masIndexMax = SummitGen.MaxSmallMaStations - 1;
+                maIndex = Array.IndexOf(SummitGen.MaSmallChart, SummitGen.MA);
+                maChart = SummitGen.MaSmallChart;
+                maIndexMax = SummitGen.MaxSmallMaStations - 1;
             }
 
-            if (mAsIndex != -1)
+            if (maIndex != -1)
             {
                 if (dir == SearchDirection.Up)
                 {
-                    mAsIndex += 1;
-                    if (mAsIndex > masIndexMax)
-                        mAsIndex = masIndexMax;
+                    maIndex += 1;
+                    if (maIndex > maIndexMax)
+                        maIndex = maIndexMax;
                 }
                 else
                 {
-                    mAsIndex -= 1;
-                    if (mAsIndex < 0)
-                        mAsIndex = 0;
+                    maIndex -= 1;
+                    if (maIndex < 0)
+                        maIndex = 0;
                 }
-                return masChart[mAsIndex];
+                return maChart[maIndex];
             }
 
             return SummitGen.MA;
