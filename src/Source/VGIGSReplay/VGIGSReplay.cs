@@ -6,7 +6,6 @@ using System.IO;
 using System.Security.Cryptography;
 using BraroRio;
 using System.IO.Pipes;
-using System.Threading;
 namespace BraroRio
 {
     public class VGIGSReplay
@@ -184,18 +183,18 @@ namespace BraroRio
                                 Protocol_VGI.VGI_HEADER pkVGIGS_Header = Utils.ByteToStruct<Protocol_VGI.VGI_HEADER>(pbyHeaderBuffer);
                                 if (pkVGIGS_Header.Signature == Protocol_VGI.VGI_HEADER_INIT.Signature)
                                 {
-                                    long lMsgSize = nHeaderSize + (long)pkVGIGS_Header.nSize;
+                                    long lMsgSize = nHeaderSize + pkVGIGS_Header.nSize;
                                     if (lMsgSize >= nHeaderSize && lLeftOver >= lMsgSize)
                                     {
                                         int nMsgSize = (int)lMsgSize;
                                         byte[] pbyMsgBuffer = new byte[nMsgSize];
-                                        pkRecvBuffer.Seek((long)-nHeaderSize, SeekOrigin.Current);
+                                        pkRecvBuffer.Seek(-nHeaderSize, SeekOrigin.Current);
                                         pkRecvBuffer.Read(pbyMsgBuffer, 0, nMsgSize);
                                         OnRecvData(pbyMsgBuffer, nMsgSize);
                                     }
                                     else
                                     {
-                                        pkRecvBuffer.Seek((long)-nHeaderSize, SeekOrigin.Current);
+                                        pkRecvBuffer.Seek(-nHeaderSize, SeekOrigin.Current);
                                         break;
                                     }
                                 }
