@@ -65,8 +65,6 @@ namespace GarlaVel
         {
             var height = SystemParameters.PrimaryScreenHeight;
 
-            var width = SystemParameters.PrimaryScreenWidth;
-
             Application.Current.Dispatcher.Invoke(() =>
             {
                 Application.Current.MainWindow.SizeToContent = SizeToContent.Manual;
@@ -195,8 +193,7 @@ namespace GarlaVel
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_GET_MA)
             {
-                double ma = Convert.ToDouble(SummitGen.MA);
-                vgiServer.GSVGI_NotifyMA(ma);
+                vgiServer.GSVGI_NotifyMA(Convert.ToDouble(SummitGen.MA));
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_SET_MA_UP)
             {
@@ -222,8 +219,7 @@ namespace GarlaVel
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_GET_MAS)
             {
-                double mas = Convert.ToDouble(SummitGen.MAs);
-                vgiServer.GSVGI_NotifyMAS(mas);
+                vgiServer.GSVGI_NotifyMAS(Convert.ToDouble(SummitGen.MAs));
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_SET_MAS_UP)
             {
@@ -381,9 +377,7 @@ namespace GarlaVel
                 byte[] byBuffer = new byte[ms.Length - 12];
                 ms.Read(byBuffer, 0, byBuffer.Length);
 
-                string sReceptor = System.Text.Encoding.Unicode.GetString(byBuffer).TrimEnd('\0');
-
-                msg.receptor = sReceptor;
+                msg.receptor = System.Text.Encoding.Unicode.GetString(byBuffer).TrimEnd('\0');
 
                 logger.Info("Setting Receptor to {0}", msg.receptor);
 
@@ -433,8 +427,7 @@ namespace GarlaVel
                 byte[] byBuffer = new byte[ms.Length - ms.Position];
                 ms.Read(byBuffer, 0, byBuffer.Length);
 
-                string sReceptor = System.Text.Encoding.Unicode.GetString(byBuffer).TrimEnd('\0');
-                msg.receptor = sReceptor;
+                msg.receptor = System.Text.Encoding.Unicode.GetString(byBuffer).TrimEnd('\0');
 
                 logger.Trace("=============== APR Parameters ===================");
                 logger.Trace("Dose Mode: {0}", msg.doseMode);
@@ -694,7 +687,7 @@ namespace GarlaVel
                 logger.Error("The screen resolution does not accomodate the minimum window size of 1024x768: Screen Size: {0}, {1}, Request VGI Size: {2}, {3}", w,h,intWidth,intHeight);
             }
 
-            vgiServer.GSVGI_NotifyGuiOption(Protocol_VGI.VGI_GUIOPTION_SET_2D, 0, (int)left, (int)intWidth, (int)intHeight);
+            vgiServer.GSVGI_NotifyGuiOption(Protocol_VGI.VGI_GUIOPTION_SET_2D, 0, (int)left, intWidth, intHeight);
         }
 
         private void VGINotifyKv()
@@ -792,9 +785,6 @@ namespace GarlaVel
             float[] mAs;
             float[] mET;
 
-            int minkVp = SummitGen.MinkVp;
-            int maxkVp = SummitGen.MaxkVp;
-
             mET = new float[0];
 
             if (SummitGen.FocalSpot == "S")
@@ -830,7 +820,7 @@ namespace GarlaVel
                 }
             }
 
-            vgiServer.GSVGI_NotifyDoseTable(minkVp, maxkVp, mET.Length, mET, densityTable.Length, densityTable, totalMAStations, maTable, mAs.Length, mAs);
+            vgiServer.GSVGI_NotifyDoseTable(SummitGen.MinkVp, SummitGen.MaxkVp, mET.Length, mET, densityTable.Length, densityTable, totalMAStations, maTable, mAs.Length, mAs);
         }
 
         private void VGINotifyResetError()
