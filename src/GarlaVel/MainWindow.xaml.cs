@@ -170,7 +170,7 @@ namespace GarlaVel
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_GET_KV)
             {
-                vgiServer.GSVGI_NotifyKV(SummitGen.KVp);
+                VGINotifyKv();
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_SET_KV_UP)
             {
@@ -193,7 +193,7 @@ namespace GarlaVel
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_GET_MA)
             {
-                vgiServer.GSVGI_NotifyMA(Convert.ToDouble(SummitGen.MA));
+                VGINotifyMa();
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_SET_MA_UP)
             {
@@ -219,7 +219,7 @@ namespace GarlaVel
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_GET_MAS)
             {
-                vgiServer.GSVGI_NotifyMAS(Convert.ToDouble(SummitGen.MAs));
+                VGINotifyMas();
             }
             else if (sHead.nIDOM == Protocol_VGI.COMMAND_SET_MAS_UP)
             {
