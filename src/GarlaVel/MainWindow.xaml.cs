@@ -578,9 +578,9 @@ namespace GarlaVel
                 }
 
 
-                if ((msg.validFields != Protocol_VGI.DOSE_KVP_VALID) |
-                    (msg.validFields != Protocol_VGI.DOSE_MAS_VALID) |
-                    (msg.validFields != Protocol_VGI.DOSE_MA_VALID) |
+                if (((msg.validFields & Protocol_VGI.DOSE_KVP_VALID) != 0) |
+                    ((msg.validFields & Protocol_VGI.DOSE_MAS_VALID) != 0) |
+                    ((msg.validFields & Protocol_VGI.DOSE_MA_VALID) != 0) |
                     focalSpotChanged == true)
                 {
                     logger.Info("Setting Generator Technique to: {0}kV, {1}mA, {2}mAs, FocalSpot: {3}", SummitGen.KVp, SummitGen.MA, SummitGen.MAs, SummitGen.FocalSpot);
@@ -984,7 +984,7 @@ namespace GarlaVel
             // Update Post mAs
             if ((SummitGen.PostmAsErr == 0) && (SummitGen.PostmAsRx == 1))
             {
-                model.ConsoleMessage = String.Format("P-mAs: {0:N2}", SummitGen.PostmAs.ToString("G"));
+                model.ConsoleMessage = String.Format("P-mAs: {0:N2}", SummitGen.PostmAs);
                 postMasDisplayTimer.Start();
                 SummitGen.PostmAsRx = 0;
             }
