@@ -37,6 +37,15 @@ namespace VGIGSReplay.Tests
             pipe = Connect();
         }
 
+        // Once the worker waits in its read, the service is stopped and started again
+        public static void Restart()
+        {
+            Thread.Sleep(200);
+            vgiServer.DestroyService();
+            pipe.Close();
+            pipe = Start();
+        }
+
         static NamedPipeClientStream Connect()
         {
             NamedPipeClientStream pkPipe = new NamedPipeClientStream(".", "Jalvatec_Generator_GS", PipeDirection.InOut);
@@ -187,6 +196,24 @@ namespace VGIGSReplay.Tests
             byte[] pGetFocus = VXVue.Command(Protocol_VGI.COMMAND_GET_FOCUS);
             VXVue.Send(pGetFocus);
             Assert.Equal(pGetFocus, VXVue.Receive());
+        }
+
+        [Fact]
+        public void ServiceStopsCleanlyWhileReadingAndStartsAgain()
+        {
+            ConcurrentQueue<object> unhandled = new ConcurrentQueue<object>();
+            AppDomain.CurrentDomain.UnhandledException += (sender, e) => unhandled.Enqueue(e.ExceptionObject);
+
+            // the worker is not always in its read when the stop lands, so stop it a few times
+            for (int nStop = 0; nStop < 5; nStop++)
+            {
+                VXVue.Restart();
+            }
+
+            byte[] pGetFocus = VXVue.Command(Protocol_VGI.COMMAND_GET_FOCUS);
+            VXVue.Send(pGetFocus);
+            Assert.Equal(pGetFocus, VXVue.Receive());
+            Assert.Empty(unhandled);
         }
 
         [Fact]

@@ -225,6 +225,11 @@ namespace BraroRio
                         logger.Error(ex, "IO Exception caught while receiving message. {0}", ex);
                         break;
                     }
+                    catch (Exception) when (!m_bisWorker)
+                    {
+                        // DestroyService has closed the pipe under the read
+                        break;
+                    }
                 }
 
                 if (m_bisWorker)
