@@ -43,6 +43,8 @@ namespace VGIGSReplay.Tests
             Thread.Sleep(200);
             vgiServer.DestroyService();
             pipe.Close();
+            // the stop does not wait for the worker; started again too soon, a worker still leaving opens a second pipe
+            Thread.Sleep(500);
             pipe = Start();
         }
 
